@@ -13,6 +13,7 @@ using ZallaFen.Encryption;
 using WellaVio.Forms;
 using NetOffice.OfficeApi;
 using NetOffice.ExcelApi.Tools.Contribution;
+using MelteTor = SDImages;
 
 namespace WellaVio
 {

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.IO;
 using SD = ZallaFen;
-using SDHelpers;
 using WellaVio;
 using NetOffice.ExcelApi;
 using NetOffice.OfficeApi;

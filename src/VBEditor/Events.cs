@@ -1,0 +1,16 @@
+using System;
+
+namespace VBEditor.Events
+{
+    public class VBEWindowStatusEventArgs : EventArgs
+    {
+        public VBEWindowStatusEventArgs(bool isActive) { IsActive = isActive; }
+        public bool IsActive { get; private set; }
+    }
+
+    public class VBEModuleStatusEventArgs : EventArgs
+    {
+        public VBEModuleStatusEventArgs(string moduleName) { ModuleName = moduleName; }
+        public string ModuleName { get; private set; }
+    }
+}

@@ -16,6 +16,8 @@ namespace BelmeTo
         public void InsertPrompt(string text) { throw new NotImplementedException(); }
         public void InsertAnswer(string text) { throw new NotImplementedException(); }
         public void ClearPromptsAndAnswers() { }
+        // the last turn when it is a prompt without answer, taken out of the conversation (frmOpenAI puts it in its prompt box); else null
+        public string TakeUnansweredPrompt() { throw new NotImplementedException(); }
         public OpenAIResponse GetCompletionResult(string message) { throw new NotImplementedException(); }
         public void GetCompletionResultStream(string message, string id) { throw new NotImplementedException(); }
     }

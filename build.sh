@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # ./build.sh          build everything
-# ./build.sh test     build, then run the tests under Mono (xvfb-run when there is no display)
+# ./build.sh test     build, then run the tests under Mono (xvfb-run when there is no display);
+#                     without WELLAVIO_TEST_PG it starts the local PostgreSQL for the usage-log test
 # ./build.sh run      build, start the OpenAI stand-in server and the example host
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -9,6 +10,7 @@ dotnet build WellaVio.slnx -nologo -v q -clp:ErrorsOnly
 XVFB=""; if [ -z "${DISPLAY:-}" ]; then XVFB="xvfb-run -a"; fi
 case "${1:-}" in
   test)
+    if [ -z "${WELLAVIO_TEST_PG:-}" ]; then . .ci/postgres.sh; fi
     RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
     LOG=$(mktemp)
     set +e

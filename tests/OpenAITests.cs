@@ -57,6 +57,8 @@ namespace WellaVio.Tests
             Setting settings = NewSetting("sk-test");
             settings.OpenAIStreamResults = true;
             settings.UseCodeAlternatives = true;
+            // the completion window needs the window icon: without it ShowForm's error box would block the run
+            SDImages.GraphicsHelper.GetIconFromImage(SDImages.ImageLoader.GetImageFromList(settings.ImageList16, 133));
 
             settings.GetOpenAICompletitionTaskBackground(OpenAIHelpers.Prompts["VBACodeOptimization"] + " " + Code, "CodeCompletion", null, false, "Function Helper()\r\nEnd Function");
             var frm = (frmCodeCompletion)AddInHelpers.GetOpenForm("frmCodeCompletion");

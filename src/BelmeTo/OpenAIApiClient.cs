@@ -17,7 +17,7 @@ namespace BelmeTo
 
         private readonly string msApiKey;
         private readonly string msOrganisation;
-        private readonly List<object> lstMessages = new List<object>();
+        private readonly List<Dictionary<string, string>> lstMessages = new List<Dictionary<string, string>>();
 
         static OpenAIApiClient()
         {
@@ -54,9 +54,24 @@ namespace BelmeTo
             }
         }
 
-        public void InsertPrompt(string text) { lstMessages.Add(new { role = "user", content = text ?? "" }); }
-        public void InsertAnswer(string text) { lstMessages.Add(new { role = "assistant", content = text ?? "" }); }
+        public void InsertPrompt(string text) { lstMessages.Add(Turn("user", text)); }
+        public void InsertAnswer(string text) { lstMessages.Add(Turn("assistant", text)); }
         public void ClearPromptsAndAnswers() { lstMessages.Clear(); }
+
+        // the last turn when it is a prompt without answer, taken out of the conversation (frmOpenAI puts it in its prompt box); else null
+        public string TakeUnansweredPrompt()
+        {
+            if (lstMessages.Count == 0 || lstMessages[lstMessages.Count - 1]["role"] != "user")
+                return null;
+            string sPrompt = lstMessages[lstMessages.Count - 1]["content"];
+            lstMessages.RemoveAt(lstMessages.Count - 1);
+            return sPrompt;
+        }
+
+        private static Dictionary<string, string> Turn(string role, string text)
+        {
+            return new Dictionary<string, string> { { "role", role }, { "content", text ?? "" } };
+        }
 
         public OpenAIResponse GetCompletionResult(string message)
         {
@@ -140,7 +155,7 @@ namespace BelmeTo
         {
             if (Refusal != null)
                 throw new InvalidOperationException(Refusal);
-            var messages = new List<object>(lstMessages) { new { role = "user", content = message ?? "" } };
+            var messages = new List<Dictionary<string, string>>(lstMessages) { Turn("user", message) };
             var body = new Dictionary<string, object> { { "model", Engine }, { "messages", messages } };
             if (MaxTokens > 0)
                 body[Engine.StartsWith("o") ? "max_completion_tokens" : "max_tokens"] = MaxTokens;

@@ -1202,10 +1202,8 @@ namespace ZallaFen
                     string sBaseName = Routines.FileName(_modulename, false);
                     string sExtension = Routines.FileExtension(_modulename);
                     // An existing component with the same name is never overwritten, and in that
-                    // case false is returned. The lookup uses the full name passed in, which may
-                    // include an extension, while the new component is named after the base name
-                    // only.
-                    if (ModuleExists(_settings, _modulename) == false)
+                    // case false is returned. The lookup uses the base name the component gets.
+                    if (ModuleExists(_settings, sBaseName) == false)
                     {
                         NetOffice.VBIDEApi.VBComponent comp = null;
                         // Only a "bas" extension creates a standard module. Any other extension,

@@ -48,6 +48,7 @@ namespace WellaVio
                 Settings.StartVBEServices();
                 Settings.SetupGui();
                 Settings.LoadVBEEnvironment();
+                AzureDB.ConnectionString = Settings.LogDatabaseConnection;
                 Settings.WriteAzureLogInfos();
             }
             catch (Exception ex)

@@ -1744,6 +1744,7 @@ namespace WellaVio
             {
                 if (_vbeEnvironment != null)
                 {
+                    _vbeEnvironment.ReloadSingleModuleTask_Finished -= new EventHandler<EventArgs>(ReloadSingleModuleTask_Finished);
                     _vbeEnvironment.ReloadSingleModuleTask_Finished += new EventHandler<EventArgs>(ReloadSingleModuleTask_Finished);
                     _vbeEnvironment.ReloadSingleModule(e.ModuleName);
                 }

@@ -935,8 +935,8 @@ namespace ZallaFen
         }
 
         /// <summary>
-        /// This returns "" for unknown member types. A function name is cut at the first "("; for
-        /// Subs, the parentheses are removed instead, so any parameters stay in the name.
+        /// This returns "" for unknown member types. Every name is cut at the first "(", so
+        /// parameters never stay in the name.
         /// </summary>
         public static string GetCode_ProcName(string _codeLine)
         {
@@ -949,9 +949,7 @@ namespace ZallaFen
                 case MemberType.mt_PropertyLetter:
                 case MemberType.mt_PropertySetter:
                     // The offset of 13 skips "Property " (9 characters) plus the four characters
-                    // of "Get ", "Let " or "Set ". For "Public Property Get Total()" the result is
-                    // "Total()", because the parameter list is not cut off here as it is for
-                    // functions.
+                    // of "Get ", "Let " or "Set ".
                     sReturn = _codeLine.Substring(_codeLine.IndexOf("Property ") + 13);
                     break;
                 case MemberType.mt_Function:
@@ -965,14 +963,12 @@ namespace ZallaFen
                         sReturn = _codeLine.Substring(iInd0);
                     break;
                 case MemberType.mt_Sub:
-                    sReturn = _codeLine.Substring(_codeLine.IndexOf("Sub ") + 4)
-                                       .Replace("(", "")
-                                       .Replace(")", "");
+                    sReturn = _codeLine.Substring(_codeLine.IndexOf("Sub ") + 4);
                     break;
                 default:
                     break;
             }
-            return sReturn.Trim();
+            return sReturn.Split('(')[0].Trim();
         }
 
         public static MemberAccessibility GetCode_Accessibility(string _codeLine)

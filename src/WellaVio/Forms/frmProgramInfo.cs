@@ -26,6 +26,7 @@ namespace WellaVio.Forms
             Button btnClose = frmSettings.NewButton("btnClose", "Schließen", (s, e) => Close());
             frmSettings.AddContent(this, tbl, btnClose);
             AcceptButton = CancelButton = btnClose;
+            ActiveControl = btnClose;
 
             Load += (s, e) => _settings.RestoreFormPosition(this);
             FormClosing += (s, e) => _settings.SaveFormPosition(this);

@@ -111,6 +111,12 @@ namespace WellaVio.Forms
         {
             FlowLayoutPanel pnl = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new Padding(6) };
             pnl.Controls.AddRange(buttons);
+            TableLayoutPanel tbl = content as TableLayoutPanel;
+            if (tbl != null)
+            {
+                tbl.RowCount++; // an empty last row takes the free space, so the rows keep their height
+                tbl.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            }
             content.Dock = DockStyle.Fill;
             frm.Controls.Add(content);
             frm.Controls.Add(pnl);

@@ -477,20 +477,17 @@ namespace WellaVio
                             if (settings.ExcelApplication.VBE.ActiveCodePane != null && settings.ExcelApplication.VBE.ActiveCodePane.CodeModule.Name == frmX.CurrentTask.CurrentSelection.Modulename)
                             {
                                 int iStartLine = frmX.CurrentTask.CurrentSelection.StartLine;
-                                // The selection spans EndLine - StartLine + 1 lines, so deleting
-                                // two more also removes the line after it; e.g. StartLine 10,
-                                // EndLine 14 deletes lines 10 to 15 (six lines).
-                                int iLineCount = (frmX.CurrentTask.CurrentSelection.EndLine - frmX.CurrentTask.CurrentSelection.StartLine) + 2;
+                                // StartLine and EndLine are the editor's 1-based lines, so the
+                                // selection spans EndLine - StartLine + 1 lines; e.g. StartLine 10,
+                                // EndLine 14 deletes lines 10 to 14 (five lines).
+                                int iLineCount = (frmX.CurrentTask.CurrentSelection.EndLine - frmX.CurrentTask.CurrentSelection.StartLine) + 1;
                                 settings.LogEvent("Replacing Code Lines " + iStartLine + "(" + iLineCount + ")", false);
                                 settings.ExcelApplication.VBE.ActiveCodePane.CodeModule.DeleteLines(iStartLine, iLineCount);
                                 var arLines = code.SplitInLines();
                                 settings.LogEvent("Inserting new Code Lines " + iStartLine + "(" + arLines.Length + ")", false);
-                                // Inserts an empty line after StartLine and then the new code
-                                // after it, so the code lands two lines below StartLine rather
-                                // than at StartLine itself; any change to the delete count above
-                                // shifts where this text ends up.
-                                settings.ExcelApplication.VBE.ActiveCodePane.CodeModule.InsertLines(frmX.CurrentTask.CurrentSelection.StartLine + 1, "");
-                                settings.ExcelApplication.VBE.ActiveCodePane.CodeModule.InsertLines(frmX.CurrentTask.CurrentSelection.StartLine + 2, code + Environment.NewLine);
+                                // The new code goes in at StartLine, in place of the deleted
+                                // lines; trailing line breaks would add empty lines.
+                                settings.ExcelApplication.VBE.ActiveCodePane.CodeModule.InsertLines(frmX.CurrentTask.CurrentSelection.StartLine, code.TrimEnd());
                             }
                             if (closeWindow)
                             {

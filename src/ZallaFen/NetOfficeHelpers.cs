@@ -794,12 +794,11 @@ namespace ZallaFen
                         if (commentline > 0 && (endLine > 0 && commentline < endLine))
                         {
                             sel = new VBECodeSelection();
-                            sel.StartLine = commentline;
-                            // StartLine and EndLine hold 0-based indexes into the split lines
-                            // here, while the overload without a position stores the 1-based lines
-                            // reported by the editor.
+                            // StartLine and EndLine hold the editor's 1-based lines, as the
+                            // overload without a position does (commentline and endLine are 0-based).
+                            sel.StartLine = commentline + 1;
                             sel.StartColumn = 1;
-                            sel.EndLine = endLine;
+                            sel.EndLine = endLine + 1;
                             sel.EndColumn = lines[endLine].Length;
                             sel.Modulename = _position.Modulename;
                             string selectedCode = "";

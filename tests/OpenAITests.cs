@@ -80,7 +80,8 @@ namespace WellaVio.Tests
                 Assert.Equal("gpt-3.5-turbo choice 1:\n```vba\n' optimize request\n" + Code + "\n```", task.Answer);
                 Assert.Equal(new[] { "gpt-3.5-turbo choice 2:\n```vba\n' optimize request\n" + Code + "\n```" }, task.AlternativeAnswers);
                 Assert.Empty(task.Client.Errors);
-                Assert.True(texts.Count(t => t.Length > 0 && t.Length < task.Answer.Length && task.Answer.StartsWith(t)) > 1, "chunks: " + string.Join(" | ", texts));
+                // the code control shows the answer's "\n" as Windows line ends
+                Assert.True(texts.Select(t => t.Replace("\r\n", "\n")).Count(t => t.Length > 0 && t.Length < task.Answer.Length && task.Answer.StartsWith(t)) > 1, "chunks: " + string.Join(" | ", texts));
             }
             finally
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
+using NetOffice.OfficeApi;
 using WellaVio;
 using WellaVio.Forms;
 using Xunit;
@@ -10,7 +11,7 @@ using ZallaFen;
 namespace WellaVio.Tests
 {
     // The code completion window of the VBA editor: answers shown, switched and put into the module.
-    public class CompletionTests
+    public class CompletionTests : IClassFixture<OpenAIServerFixture>
     {
         private const string Module = "Option Explicit\r\n\r\nPublic Function F(a)\r\n    F = a + 1\r\nEnd Function\r\n\r\nPublic Sub S()\r\n    Debug.Print 1\r\nEnd Sub";
 
@@ -29,6 +30,36 @@ namespace WellaVio.Tests
         {
             var cm = s.ExcelApplication.VBE.ActiveCodePane.CodeModule;
             return cm.Lines(1, cm.CountOfLines);
+        }
+
+        // Cursor inside the function, the bar's Complete button: the stand-in server's answer (the
+        // request's code in a vba fence, text before it) reaches the window streamed, without fences.
+        [Fact]
+        public void CompleteButton_AnswerCodeReachesTheWindow()
+        {
+            Setting s = TestHost.NewSetting();
+            s.OpenAIApiKey = "sk-test";
+            s.SetupGui();
+            TestHost.AddModule(s, "Module1", Module);
+            s.ExcelApplication.VBE.ActiveCodePane.SetSelection(4, 5, 4, 5);
+            ((CommandBarButton)s.ExcelApplication.VBE.CommandBars[Setting.AddInBarName].FindControl(MsoControlType.msoControlButton, Type.Missing, "VBE_BarButton_Complete_Code")).Execute();
+            var frm = (frmCodeCompletion)AddInHelpers.GetOpenForm("frmCodeCompletion");
+            try
+            {
+                Assert.True(frm.Controls.Find("prgWait", true)[0].Visible);
+                DateTime until = DateTime.Now.AddSeconds(20);
+                while ((frm.CurrentTask == null || frm.CurrentTask.Answer == null || frm.Controls.Find("prgWait", true)[0].Visible) && DateTime.Now < until)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                Assert.Equal("' complete request\r\nPublic Function F(a)\r\n    F = a + 1\r\nEnd Function", frm.CodeControl.Text.TrimEnd());
+            }
+            finally
+            {
+                frm.Close();
+                HotKeyManager.HotKeyPressed -= s.HotKeyManager_OnHotKeyPressed;
+            }
         }
 
         [Fact]

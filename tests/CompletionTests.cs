@@ -79,6 +79,7 @@ namespace WellaVio.Tests
         // the selected lines (selection overload): both must give the lines Replace overwrites.
         [Theory]
         [InlineData(false, 4, 4, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
+        [InlineData(false, 5, 5, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
         [InlineData(true, 4, 4, "Option Explicit\r\n\r\nPublic Function F(a)\r\nNEW 1\r\nNEW 2\r\nEnd Function\r\n\r\nPublic Sub S()")]
         [InlineData(true, 3, 5, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
         public void Replace_PutsTheAnswerInPlaceOfTheSelection(bool bSelection, int iLine0, int iLine1, string sExpectedStart)

@@ -731,11 +731,11 @@ namespace ZallaFen
                         int endLine = 0;
                         int startLine = 0;
 
-                        // The scan starts at the position's line number, which the editor reports
-                        // 1-based, but it is used here as a 0-based index into the split lines.
+                        // The scan starts at the position's line, which the editor reports 1-based,
+                        // so Line - 1 is its 0-based index into the split lines.
                         // Only an exact, unindented "End Sub", "End Function" or "End Property"
                         // line counts as the end.
-                        for (int i = _position.Line; i < lines.Length; i++)
+                        for (int i = _position.Line - 1; i < lines.Length; i++)
                         {
                             if (lines[i] == "End Sub" || lines[i] == "End Function" || lines[i] == "End Property")
                             {
@@ -751,7 +751,7 @@ namespace ZallaFen
                         // and pulls the start back over each directly adjacent line that begins
                         // with an apostrophe. It stops at the first line above them that is not a
                         // comment.
-                        for (int i = _position.Line; i >= 0; i--)
+                        for (int i = _position.Line - 1; i >= 0; i--)
                         {
                             // This branch only runs after a header has been found, since
                             // commentline stays 0 until then. A header on line index 0 therefore

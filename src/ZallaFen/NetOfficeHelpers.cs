@@ -731,11 +731,11 @@ namespace ZallaFen
                         int endLine = 0;
                         int startLine = 0;
 
-                        // The scan starts at the position's line number, which the editor reports
-                        // 1-based, but it is used here as a 0-based index into the split lines.
+                        // The scan starts at the position's line, which the editor reports 1-based,
+                        // so Line - 1 is its 0-based index into the split lines.
                         // Only an exact, unindented "End Sub", "End Function" or "End Property"
                         // line counts as the end.
-                        for (int i = _position.Line; i < lines.Length; i++)
+                        for (int i = _position.Line - 1; i < lines.Length; i++)
                         {
                             if (lines[i] == "End Sub" || lines[i] == "End Function" || lines[i] == "End Property")
                             {
@@ -751,7 +751,7 @@ namespace ZallaFen
                         // and pulls the start back over each directly adjacent line that begins
                         // with an apostrophe. It stops at the first line above them that is not a
                         // comment.
-                        for (int i = _position.Line; i >= 0; i--)
+                        for (int i = _position.Line - 1; i >= 0; i--)
                         {
                             // This branch only runs after a header has been found, since
                             // commentline stays 0 until then. A header on line index 0 therefore
@@ -794,12 +794,11 @@ namespace ZallaFen
                         if (commentline > 0 && (endLine > 0 && commentline < endLine))
                         {
                             sel = new VBECodeSelection();
-                            sel.StartLine = commentline;
-                            // StartLine and EndLine hold 0-based indexes into the split lines
-                            // here, while the overload without a position stores the 1-based lines
-                            // reported by the editor.
+                            // StartLine and EndLine hold the editor's 1-based lines, as the
+                            // overload without a position does (commentline and endLine are 0-based).
+                            sel.StartLine = commentline + 1;
                             sel.StartColumn = 1;
-                            sel.EndLine = endLine;
+                            sel.EndLine = endLine + 1;
                             sel.EndColumn = lines[endLine].Length;
                             sel.Modulename = _position.Modulename;
                             string selectedCode = "";
@@ -1198,10 +1197,8 @@ namespace ZallaFen
                     string sBaseName = Routines.FileName(_modulename, false);
                     string sExtension = Routines.FileExtension(_modulename);
                     // An existing component with the same name is never overwritten, and in that
-                    // case false is returned. The lookup uses the full name passed in, which may
-                    // include an extension, while the new component is named after the base name
-                    // only.
-                    if (ModuleExists(_settings, _modulename) == false)
+                    // case false is returned. The lookup uses the base name the component gets.
+                    if (ModuleExists(_settings, sBaseName) == false)
                     {
                         NetOffice.VBIDEApi.VBComponent comp = null;
                         // Only a "bas" extension creates a standard module. Any other extension,

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using NetOffice.VBIDEApi;
 using WellaVio;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("WellaVio.Tests")]
-
 namespace ZallaFen.VBE
 {
     // The procedures of the active workbook's VBA project: Modules by name and MappingTable (ProcedureName,

@@ -731,11 +731,11 @@ namespace ZallaFen
                         int endLine = 0;
                         int startLine = 0;
 
-                        // The scan starts at the position's line number, which the editor reports
-                        // 1-based, but it is used here as a 0-based index into the split lines.
+                        // The scan starts at the position's line, which the editor reports 1-based,
+                        // so Line - 1 is its 0-based index into the split lines.
                         // Only an exact, unindented "End Sub", "End Function" or "End Property"
                         // line counts as the end.
-                        for (int i = _position.Line; i < lines.Length; i++)
+                        for (int i = _position.Line - 1; i < lines.Length; i++)
                         {
                             if (lines[i] == "End Sub" || lines[i] == "End Function" || lines[i] == "End Property")
                             {
@@ -751,7 +751,7 @@ namespace ZallaFen
                         // and pulls the start back over each directly adjacent line that begins
                         // with an apostrophe. It stops at the first line above them that is not a
                         // comment.
-                        for (int i = _position.Line; i >= 0; i--)
+                        for (int i = _position.Line - 1; i >= 0; i--)
                         {
                             // This branch only runs after a header has been found, since
                             // commentline stays 0 until then. A header on line index 0 therefore
@@ -794,12 +794,11 @@ namespace ZallaFen
                         if (commentline > 0 && (endLine > 0 && commentline < endLine))
                         {
                             sel = new VBECodeSelection();
-                            sel.StartLine = commentline;
-                            // StartLine and EndLine hold 0-based indexes into the split lines
-                            // here, while the overload without a position stores the 1-based lines
-                            // reported by the editor.
+                            // StartLine and EndLine hold the editor's 1-based lines, as the
+                            // overload without a position does (commentline and endLine are 0-based).
+                            sel.StartLine = commentline + 1;
                             sel.StartColumn = 1;
-                            sel.EndLine = endLine;
+                            sel.EndLine = endLine + 1;
                             sel.EndColumn = lines[endLine].Length;
                             sel.Modulename = _position.Modulename;
                             string selectedCode = "";
@@ -935,8 +934,8 @@ namespace ZallaFen
         }
 
         /// <summary>
-        /// This returns "" for unknown member types. A function name is cut at the first "("; for
-        /// Subs, the parentheses are removed instead, so any parameters stay in the name.
+        /// This returns "" for unknown member types. Every name is cut at the first "(", so
+        /// parameters never stay in the name.
         /// </summary>
         public static string GetCode_ProcName(string _codeLine)
         {
@@ -949,9 +948,7 @@ namespace ZallaFen
                 case MemberType.mt_PropertyLetter:
                 case MemberType.mt_PropertySetter:
                     // The offset of 13 skips "Property " (9 characters) plus the four characters
-                    // of "Get ", "Let " or "Set ". For "Public Property Get Total()" the result is
-                    // "Total()", because the parameter list is not cut off here as it is for
-                    // functions.
+                    // of "Get ", "Let " or "Set ".
                     sReturn = _codeLine.Substring(_codeLine.IndexOf("Property ") + 13);
                     break;
                 case MemberType.mt_Function:
@@ -965,14 +962,12 @@ namespace ZallaFen
                         sReturn = _codeLine.Substring(iInd0);
                     break;
                 case MemberType.mt_Sub:
-                    sReturn = _codeLine.Substring(_codeLine.IndexOf("Sub ") + 4)
-                                       .Replace("(", "")
-                                       .Replace(")", "");
+                    sReturn = _codeLine.Substring(_codeLine.IndexOf("Sub ") + 4);
                     break;
                 default:
                     break;
             }
-            return sReturn.Trim();
+            return sReturn.Split('(')[0].Trim();
         }
 
         public static MemberAccessibility GetCode_Accessibility(string _codeLine)

@@ -106,7 +106,11 @@ namespace SDOpenAI
             Thread thread = new Thread(() =>
             {
                 string sAnswer = "", sError = "";
-                EventHandler<OpenAIStreamingEventArgs> onChunk = (s, e) => OnUi(() => txtConversation.AppendText(Lines(e.Processor.CurrentChunk)));
+                EventHandler<OpenAIStreamingEventArgs> onChunk = (s, e) =>
+                {
+                    string sChunk = Lines(e.Processor.CurrentChunk); // the processor changes with the next chunk
+                    OnUi(() => txtConversation.AppendText(sChunk));
+                };
                 try
                 {
                     if (bStream)

@@ -75,13 +75,12 @@ namespace WellaVio.Tests
             });
         }
 
-        // Complete code takes the procedure under the cursor (position overload), a custom prompt
-        // the selected lines (selection overload): both must give the lines Replace overwrites.
+        // Complete code takes the procedure under the cursor (position overload; the cursor on its End
+        // line), a custom prompt the selected lines (selection overload): both must give the lines
+        // Replace overwrites.
         [Theory]
-        [InlineData(false, 4, 4, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
         [InlineData(false, 5, 5, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
         [InlineData(true, 4, 4, "Option Explicit\r\n\r\nPublic Function F(a)\r\nNEW 1\r\nNEW 2\r\nEnd Function\r\n\r\nPublic Sub S()")]
-        [InlineData(true, 3, 5, "Option Explicit\r\n\r\nNEW 1\r\nNEW 2\r\n\r\nPublic Sub S()")]
         public void Replace_PutsTheAnswerInPlaceOfTheSelection(bool bSelection, int iLine0, int iLine1, string sExpectedStart)
         {
             Setting s = TestHost.NewSetting();

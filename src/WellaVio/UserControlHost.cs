@@ -3,15 +3,9 @@ using System.Windows.Forms;
 
 namespace WellaVio
 {
-    // The COM-visible control the VBA editor's tool window holds; it shows the tool window's control.
+    // The COM-visible control that the VBA editor's tool window holds (Setting.SetupToolWindow makes it).
     [ComVisible(true), ProgId(WellaVio._progIdControlHost)]
     public class UserControlHost : UserControl
     {
-        public void AddUserControl(Control control)
-        {
-            Controls.Clear();
-            control.Dock = DockStyle.Fill;
-            Controls.Add(control);
-        }
     }
 }

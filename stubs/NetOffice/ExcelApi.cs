@@ -35,9 +35,6 @@ namespace NetOffice.ExcelApi
         public object Selection { get { return ActiveWorkbook?.ActiveSheet?.Selection; } }
         public Sheets Sheets { get { return ActiveWorkbook?.Sheets; } }
 
-        // Keys sent with SendKeys, oldest first (host API, for tests).
-        public List<string> SentKeys { get; } = new List<string>();
-
         // Host API: the new workbook becomes the active one and its project the editor's active project.
         public Workbook AddWorkbook(string name)
         {
@@ -61,10 +58,9 @@ namespace NetOffice.ExcelApi
             return areas.Count == 0 ? null : new Range(a.Worksheet, areas);
         }
 
-        // Records the keys; "^c" (Ctrl+C) copies the active cell's text as Excel's copy does.
+        // "^c" (Ctrl+C) copies the active cell's text as Excel's copy does.
         public void SendKeys(string keys)
         {
-            SentKeys.Add(keys);
             if (keys == "^c")
             {
                 try { System.Windows.Forms.Clipboard.SetText(ActiveCell.Text); }
@@ -106,13 +102,6 @@ namespace NetOffice.ExcelApi
             if (ActiveSheet == null)
                 ActiveSheet = ws;
             return ws;
-        }
-
-        public Name AddName(string name, string refersTo)
-        {
-            var n = new DefinedName { Name = name, RefersTo = refersTo };
-            _names.Add(n);
-            return n;
         }
     }
 
@@ -375,13 +364,6 @@ namespace NetOffice.ExcelApi
     public interface Name
     {
         string Name { get; set; }
-        string RefersTo { get; set; }
-    }
-
-    internal class DefinedName : Name
-    {
-        public string Name { get; set; }
-        public string RefersTo { get; set; }
     }
 
     public class Names : IEnumerable<Name>
@@ -389,8 +371,6 @@ namespace NetOffice.ExcelApi
         private readonly List<Name> _items;
 
         internal Names(List<Name> items) { _items = items; }
-
-        public int Count { get { return _items.Count; } }
 
         public IEnumerator<Name> GetEnumerator() { return _items.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

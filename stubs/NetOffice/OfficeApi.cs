@@ -19,10 +19,9 @@ namespace NetOffice.OfficeApi
     internal class ControlCore
     {
         public MsoControlType Type;
-        public string Tag = "", Caption = "", TooltipText = "", ShortcutText = "";
+        public string Tag = "", Caption = "", ShortcutText = "";
         public bool Visible = true, Enabled = true, BeginGroup;
         public MsoButtonStyle Style = MsoButtonStyle.msoButtonIcon;
-        public int FaceId;
         public CommandBarButton_ClickEventHandler Click;
         public CommandBarControls Owner;
         public CommandBarControls Children;
@@ -155,17 +154,14 @@ namespace NetOffice.OfficeApi
 
         public CommandBarControl(object parentObject, object underlyingObject)
         {
-            Parent = parentObject;
             Core = underlyingObject as ControlCore ?? (underlyingObject as CommandBarControl)?.Core;
             if (Core == null)
                 throw new ArgumentException("underlyingObject is not a command bar control.");
         }
 
-        public object Parent { get; }
         public object UnderlyingObject { get { return Core; } }
         public string Tag { get { return Core.Tag; } set { Core.Tag = value ?? ""; } }
         public string Caption { get { return Core.Caption; } set { Core.Caption = value ?? ""; } }
-        public string TooltipText { get { return Core.TooltipText; } set { Core.TooltipText = value ?? ""; } }
         public bool Visible { get { return Core.Visible; } set { Core.Visible = value; } }
         public bool Enabled { get { return Core.Enabled; } set { Core.Enabled = value; } }
         public bool BeginGroup { get { return Core.BeginGroup; } set { Core.BeginGroup = value; } }
@@ -181,7 +177,6 @@ namespace NetOffice.OfficeApi
 
         public string ShortcutText { get { return Core.ShortcutText; } set { Core.ShortcutText = value ?? ""; } }
         public MsoButtonStyle Style { get { return Core.Style; } set { Core.Style = value; } }
-        public int FaceId { get { return Core.FaceId; } set { Core.FaceId = value; } }
 
         public event CommandBarButton_ClickEventHandler ClickEvent
         {
@@ -208,7 +203,6 @@ namespace NetOffice.OfficeApi
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
     }
 
     public interface IRibbonControl
@@ -222,14 +216,11 @@ namespace NetOffice.OfficeApi
         string GetCustomUI(string RibbonID);
     }
 
-    // The ribbon object the host hands to the add-in's onLoad; it counts what the add-in invalidates.
+    // The ribbon object the host hands to the add-in's onLoad; the example host asks getVisible again
+    // after every click, so an invalidation needs no work here.
     public class RibbonUI : IRibbonUI
     {
-        public int InvalidateCount { get; private set; }
-        public List<string> InvalidatedControls { get; } = new List<string>();
-
-        public void Invalidate() { InvalidateCount++; }
-        public void InvalidateControl(string ControlID) { InvalidatedControls.Add(ControlID); }
+        public void Invalidate() { }
     }
 
     public class RibbonControl : IRibbonControl

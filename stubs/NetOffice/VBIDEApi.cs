@@ -22,14 +22,11 @@ namespace NetOffice.VBIDEApi
         public VBProject ActiveVBProject { get; set; }
         public NetOffice.OfficeApi.CommandBars CommandBars { get; } = new NetOffice.OfficeApi.CommandBars();
         public Windows Windows { get; } = new Windows();
-        public Window MainWindow { get; } = new Window("Microsoft Visual Basic for Applications", null);
     }
 
     public class Windows : IEnumerable<Window>
     {
         private readonly List<Window> _items = new List<Window>();
-
-        public int Count { get { return _items.Count; } }
 
         public Window CreateToolWindow(AddIn AddInInst, string ProgId, string Caption, string GuidPosition, object DocObj)
         {
@@ -56,7 +53,6 @@ namespace NetOffice.VBIDEApi
         public AddIn(string progId) { ProgId = progId; }
 
         public string ProgId { get; }
-        public string Description { get; set; } = "";
     }
 
     public class VBProject
@@ -129,7 +125,6 @@ namespace NetOffice.VBIDEApi
             return new VBComponent(this, c);
         }
 
-        public void Remove(VBComponent component) { Items.Remove(component.Core); }
 
         internal ComponentCore Find(string name)
         {
@@ -151,13 +146,11 @@ namespace NetOffice.VBIDEApi
 
         public VBComponent(object parentObject, object underlyingObject)
         {
-            Parent = parentObject;
             Core = underlyingObject as ComponentCore ?? (underlyingObject as VBComponent)?.Core;
             if (Core == null)
                 throw new ArgumentException("underlyingObject is not a VBA component.");
         }
 
-        public object Parent { get; }
         public object UnderlyingObject { get { return Core; } }
         public vbext_ComponentType Type { get { return Core.Type; } }
         public CodeModule CodeModule { get { return Core.Module; } }
@@ -192,7 +185,6 @@ namespace NetOffice.VBIDEApi
         public string Name { get { return _core.Name; } }
         public int CountOfLines { get { return _core.Lines.Count; } }
         public CodePane CodePane { get { return _core.Pane; } }
-        public VBComponent Parent { get { return new VBComponent(_core.Owner, _core); } }
 
         public string Lines(int StartLine, int Count)
         {
@@ -262,13 +254,11 @@ namespace NetOffice.VBIDEApi
         // A new project refers to these libraries, as in Excel.
         private readonly List<Reference> _items = new List<Reference>
         {
-            new Reference("VBA", "{000204EF-0000-0000-C000-000000000046}", ""),
-            new Reference("Excel", "{00020813-0000-0000-C000-000000000046}", ""),
-            new Reference("stdole", "{00020430-0000-0000-C000-000000000046}", ""),
-            new Reference("Office", "{2DF8D04C-5BFA-101B-BDE5-00AA0044DE52}", ""),
+            new Reference("VBA", ""),
+            new Reference("Excel", ""),
+            new Reference("stdole", ""),
+            new Reference("Office", ""),
         };
-
-        public int Count { get { return _items.Count; } }
 
         public Reference this[object index]
         {
@@ -285,11 +275,11 @@ namespace NetOffice.VBIDEApi
             }
         }
 
-        public Reference AddFromGuid(string Guid, int Major, int Minor) { return Add(new Reference(Guid, Guid, "")); }
+        public Reference AddFromGuid(string Guid, int Major, int Minor) { return Add(new Reference(Guid, "")); }
 
         public Reference AddFromFile(string FileName)
         {
-            return Add(new Reference(Path.GetFileNameWithoutExtension(FileName), "", FileName));
+            return Add(new Reference(Path.GetFileNameWithoutExtension(FileName), FileName));
         }
 
         private Reference Add(Reference r)
@@ -306,10 +296,9 @@ namespace NetOffice.VBIDEApi
 
     public class Reference
     {
-        internal Reference(string name, string guid, string fullPath) { Name = name; Guid = guid; FullPath = fullPath; }
+        internal Reference(string name, string fullPath) { Name = name; FullPath = fullPath; }
 
         public string Name { get; }
-        public string Guid { get; }
         public string FullPath { get; }
 
         // A file reference is broken once its file is gone; guid references resolve through the registry here.

@@ -8,15 +8,12 @@ namespace ZallaFen.VBE
     public class VBECodeProcedureSignature
     {
         public string Name { get; set; }
-        public MemberType Type { get; set; }
-        public MemberAccessibility Accessibility { get; set; }
         public List<VBEParameter> Parameters { get; } = new List<VBEParameter>();
     }
 
     public class VBEParameter
     {
         public string Name { get; set; }
-        public string TypeName { get; set; }
     }
 
     public class VBECallFunction
@@ -95,10 +92,7 @@ namespace ZallaFen.VBE
         {
             string s = Regex.Replace(item, @"^((Optional|ByVal|ByRef|ParamArray|WithEvents)\s+)+", "", RegexOptions.IgnoreCase);
             Match mName = _rxIdent.Match(s);
-            if (!mName.Success)
-                return null;
-            Match mType = Regex.Match(s, @"\bAs\s+(?:New\s+)?([\w.]+)", RegexOptions.IgnoreCase);
-            return new VBEParameter { Name = mName.Value, TypeName = mType.Success ? mType.Groups[1].Value : "Variant" };
+            return mName.Success ? new VBEParameter { Name = mName.Value } : null;
         }
 
         public static VBECodeProcedureSignature ExtractFunctionSignature(string code)
@@ -108,7 +102,7 @@ namespace ZallaFen.VBE
                 Match m = VBECodeProcedure.RxDeclaration.Match(line);
                 if (!m.Success)
                     continue;
-                VBECodeProcedureSignature sig = new VBECodeProcedureSignature { Name = m.Groups[3].Value, Type = NetOfficeHelpers.GetCode_MemberType(m.Groups[2].Value + " "), Accessibility = NetOfficeHelpers.GetCode_Accessibility(line.TrimStart()) };
+                VBECodeProcedureSignature sig = new VBECodeProcedureSignature { Name = m.Groups[3].Value };
                 int iOpen = line.IndexOf('(', m.Index + m.Length), iDepth = 0;
                 for (int i = iOpen; iOpen >= 0 && i < line.Length; i++)
                 {

@@ -162,6 +162,16 @@ namespace WellaVio.Tests
         }
 
         [Fact]
+        public void LoadLicense_MadeUpLicenceFileIsNotLicensed()
+        {
+            Setting s = TestHost.NewSetting(false);
+            File.WriteAllLines(s.AddInLicensePath, new[] { "***Example Company***", "AAAA", "BBBB", "CCCC", "DDDD" });
+
+            s.LoadLicense(false);
+            Assert.False(s.IsLicensed);
+        }
+
+        [Fact]
         public void LoadLicense_IniAndRegistryDisagreeingIsNotLicensed()
         {
             Setting s = TestHost.NewSetting(false);

@@ -5,7 +5,7 @@ using System.Text;
 namespace ZallaFen.Encryption
 {
     // Encodes short data (the trial start date) reversibly and deterministically: AES with a key
-    // and IV derived in code, Base64 output. Text that does not decrypt gives "".
+    // and IV derived in code, Base64 output. Decrypt throws for text that is not such data, "" included.
     public class SelteNix
     {
         private static readonly byte[] _key = Hash("ZallaFen.SelteNix.Key", 32);
@@ -33,16 +33,12 @@ namespace ZallaFen.Encryption
 
         public string Decrypt(string text)
         {
-            try
-            {
-                if (string.IsNullOrEmpty(text))
-                    return "";
-                byte[] ar = Convert.FromBase64String(text);
-                using (Aes aes = Aes.Create())
-                using (ICryptoTransform dec = aes.CreateDecryptor(_key, _iv))
-                    return new UTF8Encoding(false, true).GetString(dec.TransformFinalBlock(ar, 0, ar.Length));
-            }
-            catch (Exception) { return ""; }
+            if (string.IsNullOrEmpty(text))
+                throw new CryptographicException("No encrypted data.");
+            byte[] ar = Convert.FromBase64String(text);
+            using (Aes aes = Aes.Create())
+            using (ICryptoTransform dec = aes.CreateDecryptor(_key, _iv))
+                return new UTF8Encoding(false, true).GetString(dec.TransformFinalBlock(ar, 0, ar.Length));
         }
     }
 }

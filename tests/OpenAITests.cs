@@ -78,7 +78,7 @@ namespace WellaVio.Tests
                 Assert.True(task.UseStreaming);
                 Assert.True(Guid.TryParse(task.ThreadId, out Guid id));
                 Assert.Equal("gpt-3.5-turbo choice 1:\n```vba\n' optimize request\n" + Code + "\n```", task.Answer);
-                Assert.Equal(new[] { "gpt-3.5-turbo choice 2:\n```vba\n' optimize request\n" + Code + "\n```" }, task.AlternativeAnswers);
+                Assert.Equal(new[] { "gpt-3.5-turbo choice 2:\n```vba\n' optimize request, choice 2\n" + Code + "\n```" }, task.AlternativeAnswers);
                 Assert.Empty(task.Client.Errors);
                 // the code control shows the answer's "\n" as Windows line ends
                 Assert.True(texts.Select(t => t.Replace("\r\n", "\n")).Count(t => t.Length > 0 && t.Length < task.Answer.Length && task.Answer.StartsWith(t)) > 1, "chunks: " + string.Join(" | ", texts));

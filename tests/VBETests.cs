@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
+using NetOffice.ExcelApi;
+using NetOffice.OfficeApi;
 using NetOffice.VBIDEApi;
 using VBEditor.Events;
 using Xunit;
@@ -29,6 +33,45 @@ namespace WellaVio.Tests
         private static string[] Rows(VBEEnvironment env, string module)
         {
             return env.MappingTable.Select("ModuleName = '" + module + "'").Select(r => r["ProcedureName"] + "=" + r["IsPublic"]).OrderBy(s => s).ToArray();
+        }
+
+        // The rows of the open properties window as "name=value", which it closes.
+        private static string[] ShownProperties()
+        {
+            Form frm = AddInHelpers.GetOpenForm("frmObjectProperties");
+            Assert.NotNull(frm);
+            try
+            {
+                DataRowView row = (DataRowView)((PropertyGrid)frm.Controls.Find("pgProperties", true).Single()).SelectedObject;
+                return row.Row.Table.Columns.Cast<DataColumn>().Select(c => c.ColumnName + "=" + row[c.ColumnName]).ToArray();
+            }
+            finally { frm.Close(); }
+        }
+
+        [Fact]
+        public void ModuleInspectorButton_ShowsEachProcedureWithKindAccessibilityAndLines()
+        {
+            Setting settings = TestHost.NewSetting();
+            settings.SetupGui();
+            TestHost.AddModule(settings, "Helpers", Helpers);
+            ((CommandBarButton)settings.ExcelApplication.VBE.CommandBars[Setting.AddInBarName].FindControl(MsoControlType.msoControlButton, Type.Missing, "VBE_BarButton_VBAModule_Inspector")).Execute();
+
+            Assert.Equal(new[] { "Name=Helpers", "Twice=Function, Public, Zeilen 1-3", "Hidden=Sub, Private, Zeilen 4-5", "Report=Sub, Public, Zeilen 6-8" }, ShownProperties());
+        }
+
+        // As the ribbon's Properties button: the Excel selection; several cells show each cell in one line.
+        [Fact]
+        public void PropertiesOfSelection_SeveralCellsShowEachCell()
+        {
+            Setting settings = TestHost.NewSetting();
+            Worksheet ws = (Worksheet)settings.ExcelApplication.ActiveSheet;
+            ws.Range("A1").Value = "Price"; ws.Range("B1").Value = 4; ws.Range("A2").Value = "Sum"; ws.Range("B2").Formula = "=B1*2";
+            ws.Range("A1:B2").Select();
+            AddInHelpers.ShowForm("frmObjectProperties", settings, null);
+
+            string[] rows = ShownProperties();
+            Assert.Contains("Formula=Price; 4; Sum; =B1*2", rows);
+            Assert.Contains("Value=Price; 4; Sum; =B1*2", rows);
         }
 
         [Fact]

@@ -141,7 +141,7 @@ namespace OpenAIServer
             {
                 string sCode = (fence.Success ? fence.Groups[2].Value : msg.Substring(code.Index)).Trim('\r', '\n');
                 string kind = lower.Contains("optimi") ? "optimize" : lower.Contains("comment") || lower.Contains("kommentar") ? "comment" : "complete";
-                return model + " choice " + (i + 1) + ":\n```vba\n' " + kind + " request\n" + sCode + "\n```";
+                return model + " choice " + (i + 1) + ":\n```vba\n' " + kind + " request" + (i > 0 ? ", choice " + (i + 1) : "") + "\n" + sCode + "\n```";
             }
             if (lower.Contains("formula") || lower.Contains("formel"))
             {

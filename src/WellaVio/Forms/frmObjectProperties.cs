@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using ZallaFen.VBE;
 
@@ -29,8 +30,8 @@ namespace WellaVio.Forms
             {
                 sCaption = range.Address;
                 AddRow("Address", range.Address);
-                AddRow("Formula", Convert.ToString(range.Formula));
-                AddRow("Value", Convert.ToString(range.Value));
+                AddRow("Formula", CellsText(range.Formula));
+                AddRow("Value", CellsText(range.Value));
                 AddRow("Text", range.Text);
             }
             else
@@ -48,6 +49,13 @@ namespace WellaVio.Forms
             Text += ": " + sCaption;
             Load += (s, e) => settings.RestoreFormPosition(this);
             FormClosing += (s, e) => settings.SaveFormPosition(this);
+        }
+
+        // A single cell's value as it is; several cells (object[,]) row by row in one line, separated by "; ".
+        private static string CellsText(object value)
+        {
+            Array ar = value as Array;
+            return ar == null ? Convert.ToString(value) : string.Join("; ", ar.Cast<object>());
         }
 
         // One grid row: a read-only column of the single table row; a repeated name (Property Get/Let) gets a number.

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using WellaVio;
@@ -7,9 +8,51 @@ using ZallaFen;
 
 namespace WellaVio.Tests
 {
-    // Shortcuts: their text form, the hotkey list built from the saved ones, and the action a pressed key starts.
+    // The settings and language file windows; shortcuts: their text form, the hotkey list built from the saved
+    // ones, and the action a pressed key starts.
     public class SettingsTests
     {
+        private static Control Find(Form frm, string name) { return frm.Controls.Find(name, true).Single(); }
+
+        [Fact]
+        public void SettingsWindow_SaveWritesIniFileAndHotKeyList()
+        {
+            Setting s = TestHost.NewSetting();
+            AddInHelpers.ShowForm("frmSettings", s, null);
+            Form frm = AddInHelpers.GetOpenForm("frmSettings");
+            Find(frm, "txtOpenAIApiKey").Text = "sk-entered";
+            ((CheckBox)Find(frm, "chkUseCodeAlternatives")).Checked = true;
+            ((CheckBox)Find(frm, "chkShowUserRibbon")).Checked = false;
+            Find(frm, "txtShortcut_CompleteCode").Text = "ctrl+shift+k";
+            ((Button)Find(frm, "btnSave")).PerformClick();
+
+            Assert.True(frm.IsDisposed);
+            string[] ini = File.ReadAllLines(Path.Combine(s.AddInPath, WellaVio._iniFile + "_" + Environment.UserName + ".ini"));
+            Assert.Contains("OpenAIApiKey=sk-entered", ini);
+            Assert.Contains("UseCodeAlternatives=True", ini);
+            Assert.Contains("ShowUserRibbon=False", ini);
+            Assert.Contains("ShortcutVBE_BarButton_Complete_Code=Ctrl+Shift+K", ini);
+            Assert.Equal(new[] { "Ctrl+Shift+K|VBE_BarButton_Complete_Code" }, s.HotKeyList.Select(h => h.ToString() + "|" + h.ButtonTag).ToArray());
+        }
+
+        [Fact]
+        public void LanguageFileWindow_SavedTextIsWrittenAndTranslated()
+        {
+            Setting s = TestHost.NewSetting();
+            string sFile = Path.Combine(s.AddInPath, "english.lng");
+            File.WriteAllLines(sFile, new[] { "OpenAI_WaitMessage=Please wait ...", "frmTest_btnOK=OK" });
+            s.LanguageFile = sFile;
+            Assert.Equal("Please wait ...", s.Translate("OpenAI_WaitMessage", "")); // the file is loaded before the edit
+
+            AddInHelpers.ShowForm("frmLanguageFile", s, sFile);
+            Form frm = AddInHelpers.GetOpenForm("frmLanguageFile");
+            ((DataGridView)Find(frm, "grdTexts")).Rows[0].Cells[1].Value = "One moment = please";
+            ((Button)Find(frm, "btnSave")).PerformClick();
+
+            Assert.Contains("OpenAI_WaitMessage=One moment = please", File.ReadAllLines(sFile));
+            Assert.Equal("One moment = please", s.Translate("OpenAI_WaitMessage", "Bitte warten ..."));
+        }
+
         [Fact]
         public void HotKey_ParseReadsWhatToStringWrites()
         {

@@ -86,6 +86,11 @@ namespace WellaVio.Tests
                 Assert.Contains("Erkläre mir die folgende Formel: =A2*B2 ($A$2=4, $B$2=3)", text);
                 Assert.Contains("Antwort:" + NL + "=SUM(A2)" + NL, text);
             });
+            // no reference on the same sheet: the other sheet's value still goes with the formula
+            settings.ExcelApplication.ActiveWorkbook.AddWorksheet("Prices").Range("A1").Value = "5";
+            ws.Range("D2").Formula = "=Prices!A1*2";
+            ws.Range("D2").Select();
+            WithChat(addin, "btnExplainFormula", (frm, view) => Assert.Contains("Formel: =Prices!A1*2 (Prices!A1=5)", Answered(view)));
             ws.Range("B2").Select();
             WithChat(addin, "btnTable", (frm, view) => Assert.Equal("A1=Price, B1=Qty, A2=4, B2=3", frm.Controls.Find("txtPrompt", true).Single().Text));
             WithChat(addin, "btnCreateFormula", (frm, view) =>

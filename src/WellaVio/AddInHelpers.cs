@@ -987,11 +987,17 @@ namespace WellaVio
         {
             List<string> lstRet = new List<string>();
             // Precedents covers only direct and indirect references on the same sheet; Excel
-            // raises an error when the cell has none.
-            Range ranges = cell.Precedents;
-            foreach (Range range in ranges)
+            // raises an error when the cell has none, which gives an empty list.
+            try
             {
-                lstRet.Add(range.Address);
+                Range ranges = cell.Precedents;
+                foreach (Range range in ranges)
+                {
+                    lstRet.Add(range.Address);
+                }
+            }
+            catch (Exception)
+            {
             }
             return lstRet;
         }

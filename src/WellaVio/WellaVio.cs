@@ -126,10 +126,7 @@ namespace WellaVio
                         if (String.IsNullOrEmpty(sFormula))
                             return;
 
-                        // Precedents throws for a cell without references: then without description
-                        string sDescription = "";
-                        try { sDescription = AddInHelpers.GetValueDescriptionFromFormula(cell, Settings); }
-                        catch (Exception) { }
+                        string sDescription = AddInHelpers.GetValueDescriptionFromFormula(cell, Settings);
 
                         string sSendText = "Erkläre mir die folgende Formel";
                         if (!String.IsNullOrEmpty(Settings.LanguageFile))

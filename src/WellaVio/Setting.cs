@@ -1335,6 +1335,7 @@ namespace WellaVio
                 {
                     SetupGuiInternal();
                     RefillHotKeyList();
+                    HotKeyManager.HotKeyPressed -= new EventHandler<HotKeyEventArgs>(HotKeyManager_OnHotKeyPressed);
                     HotKeyManager.HotKeyPressed += new EventHandler<HotKeyEventArgs>(HotKeyManager_OnHotKeyPressed);
                 }
             }

@@ -69,10 +69,9 @@ namespace ZallaFen
             try
             {
                 // The main menu bar is first looked up under its German caption and then under its
-                // English one. On COM, an unknown index usually throws rather than returning null,
-                // in which case control goes straight to the catch and the English fallback is not
-                // reached.
-                CommandBar cb = _settings.ExcelApplication.VBE.CommandBars["Menüleiste"];
+                // English one. On COM, an unknown index throws rather than returning null, so the
+                // German name is only used as an index when BarExists finds it.
+                CommandBar cb = BarExists(_settings, "Menüleiste") ? _settings.ExcelApplication.VBE.CommandBars["Menüleiste"] : null;
                 if (cb == null)
                 {
                     // try again for english name
@@ -142,7 +141,7 @@ namespace ZallaFen
 
             try
             {
-                CommandBar cb = _settings.ExcelApplication.VBE.CommandBars["Menüleiste"];
+                CommandBar cb = BarExists(_settings, "Menüleiste") ? _settings.ExcelApplication.VBE.CommandBars["Menüleiste"] : null;
                 if (cb == null)
                 {
                     // try again for english name
@@ -167,7 +166,7 @@ namespace ZallaFen
 
             try
             {
-                CommandBar cb = _settings.ExcelApplication.VBE.CommandBars["Menüleiste"];
+                CommandBar cb = BarExists(_settings, "Menüleiste") ? _settings.ExcelApplication.VBE.CommandBars["Menüleiste"] : null;
                 if (cb == null)
                 {
                     // try again for english name
@@ -371,15 +370,23 @@ namespace ZallaFen
                 string s = DataHandler.CString(Clipboard.GetText());
                 Range range = _settings.ExcelApplication.ActiveCell;
                 range.Activate();
-                // This copies the active cell through a simulated Ctrl+C. The Sleep gives the
-                // application time to fill the clipboard, and the second read is a retry for when
-                // it is still empty. Any previous clipboard text is put back afterwards. Windows
-                // Forms clipboard calls require an STA thread.
+                // This copies the active cell through a simulated Ctrl+C. The clipboard is
+                // emptied first, so that the previous text is not taken for the copy. The Sleep
+                // gives the application time to fill the clipboard and DoEvents lets this thread
+                // process the keystroke; the second read is a retry for when it is still empty.
+                // Any previous clipboard text is put back afterwards. Windows Forms clipboard
+                // calls require an STA thread.
+                Clipboard.Clear();
                 _settings.ExcelApplication.SendKeys("^c");
                 Thread.Sleep(500);
+                System.Windows.Forms.Application.DoEvents();
                 sReturn = DataHandler.CString(Clipboard.GetText());
                 if (String.IsNullOrEmpty(sReturn))
+                {
+                    Thread.Sleep(500);
+                    System.Windows.Forms.Application.DoEvents();
                     sReturn = DataHandler.CString(Clipboard.GetText());
+                }
                 if (!String.IsNullOrEmpty(s))
                     Clipboard.SetText(s);
             }
@@ -397,15 +404,19 @@ namespace ZallaFen
 
         public static void SaveFormulaToCell(NetOffice.ExcelApi.Range range, string sFormula, Setting _settings)
         {
+            object oldFormula = null;
             try
             {
                 // The cell contents are cleared before the new formula is written. If the formula
-                // assignment then fails, the cell is left empty and the error is only logged.
+                // assignment then fails, the old contents are written back and the error is logged.
+                oldFormula = range.Formula;
                 range.ClearContents();
                 range.Formula = sFormula;
             }
             catch (Exception exc)
             {
+                if (oldFormula != null)
+                    range.Formula = oldFormula;
                 AddInHelpers.StoreLastError(exc, _settings.AddInRegistryPath, _settings.AddInProgId, "SaveFormulaToCell", _settings.LogFileHandler);
             }
             return;
@@ -601,10 +612,10 @@ namespace ZallaFen
 
                 foreach (object o in sheets)
                 {
-                    // Chart sheets do not cast to Worksheet, so s is null for them and the
-                    // resulting exception ends the search, which returns null.
+                    // Chart sheets do not cast to Worksheet, so s is null for them and they are
+                    // passed over.
                     Worksheet s = o as Worksheet;
-                    if (s.Name == sName || s.CodeName == sName)
+                    if (s != null && (s.Name == sName || s.CodeName == sName))
                     {
                         sheet = s;
                         break;
@@ -631,12 +642,13 @@ namespace ZallaFen
 
             Sheets xYSheets = application.Sheets;
             NetOffice.ExcelApi.Worksheet xWhSheet = null;
-            // Sheets is 1-based. This method has no try/catch, so a chart sheet, which does not
-            // cast to Worksheet, or a duplicate name makes it throw to the caller.
+            // Sheets is 1-based. A chart sheet does not cast to Worksheet and is left out. This
+            // method has no try/catch, so a duplicate name makes it throw to the caller.
             for (int i = 1; i <= xYSheets.Count; i++)
             {
                 xWhSheet = xYSheets[i] as NetOffice.ExcelApi.Worksheet;
-                dicSheets.Add(xWhSheet.Name, xWhSheet);
+                if (xWhSheet != null)
+                    dicSheets.Add(xWhSheet.Name, xWhSheet);
             }
             return dicSheets;
         }
@@ -744,7 +756,7 @@ namespace ZallaFen
                             }
                         }
 
-                        int commentline = 0;
+                        int commentline = -1;
 
                         // This walks upward from the position to the nearest procedure header and
                         // records that line. When preceding comments are wanted, it keeps walking
@@ -754,10 +766,8 @@ namespace ZallaFen
                         for (int i = _position.Line - 1; i >= 0; i--)
                         {
                             // This branch only runs after a header has been found, since
-                            // commentline stays 0 until then. A header on line index 0 therefore
-                            // leaves commentline at 0, and the check further down then rejects the
-                            // selection.
-                            if (commentline > 0)
+                            // commentline stays -1 until then.
+                            if (commentline >= 0)
                             {
                                 if (!lines[i].StartsWith("'"))
                                 {
@@ -791,7 +801,7 @@ namespace ZallaFen
 
                         // Both bounds must have been found and the header must lie above the end
                         // line. Otherwise no selection is returned at all.
-                        if (commentline > 0 && (endLine > 0 && commentline < endLine))
+                        if (commentline >= 0 && (endLine > 0 && commentline < endLine))
                         {
                             sel = new VBECodeSelection();
                             // StartLine and EndLine hold the editor's 1-based lines, as the
@@ -1117,6 +1127,7 @@ namespace ZallaFen
             }
             catch (Exception)
             {
+                lstItem = null;
             }
 
             return lstItem;

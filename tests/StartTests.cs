@@ -80,8 +80,13 @@ namespace WellaVio.Tests
             Setting s = Connect().Settings;
             var btn = (CommandBarButton)s.ExcelApplication.VBE.CommandBars[Setting.AddInBarName].FindControl(MsoControlType.msoControlButton, Type.Missing, "VBE_BarButton_Import_VBA_Classes");
 
+            // each import ends in a message box with the results: close it
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (o, e) => System.Windows.Forms.Application.OpenForms.OfType<System.Windows.Forms.Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
+            timer.Start();
             btn.Execute();
             btn.Execute();
+            timer.Dispose();
 
             VBComponents comps = s.ExcelApplication.VBE.ActiveVBProject.VBComponents;
             Assert.Equal(new[] { "ThisWorkbook", "Sheet1", "OpenAI", "clsOpenAIRequest", "clsOpenAIMessage" }, comps.Select(c => c.Name).ToArray());

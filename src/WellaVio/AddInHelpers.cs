@@ -73,8 +73,8 @@ namespace WellaVio
 
         public static void ImportVBAClasses(Setting _settings, List<ParamString> _lstFiles)
         {
-            // Collects a per-file result line; it is only shown when an exception aborts the loop,
-            // and then holds the outcome of the files handled so far.
+            // Collects a per-file result line, shown when all files are handled; when an exception
+            // aborts the loop, it holds the outcome of the files handled so far.
             string sInfo = "";
             try
             {
@@ -95,6 +95,7 @@ namespace WellaVio
                         sInfo += sFileName + " error on import.";
                     }
                 }
+                MessageBox.Show(sInfo, _settings.AddInName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
@@ -181,7 +182,7 @@ namespace WellaVio
                                 {
                                     sSendText = settings.Translate("OpenAI_Prompt_explain", "explain the given code");
                                 }
-                                sSendText += ": " + Environment.NewLine + "```vba" + Environment.NewLine + DataHandler.CString(context) + _CodeMarkup;
+                                sSendText += ": " + Environment.NewLine + "```vba" + Environment.NewLine + DataHandler.CString(context).TrimEnd() + Environment.NewLine + _CodeMarkup;
                                 frmOpenAI.StartProcessWithPrompt(sSendText);
                             }
 
@@ -549,10 +550,8 @@ namespace WellaVio
                 lstRet.Add(new ParamString("TextType=Code|Text=" + matches[i].Value + "|Language=" + matches[i].Value.SplitInLines()[0].Replace(_CodeMarkup, "")));
                 if (i == matches.Count - 1)
                 {
-                    // IndexOf finds the first occurrence of the block text, so if the same code
-                    // block appears twice, the trailing text is computed from the earlier copy and
-                    // may repeat text that was already emitted.
-                    iStartPos = code.IndexOf(matches[i].Value) + matches[i].Value.Length;
+                    // The trailing text starts right after the last block's own position.
+                    iStartPos = matches[i].Index + matches[i].Length;
                     if (iStartPos < code.Length)
                     {
                         lstRet.Add(new ParamString("TextType=Text|Text=" + code.Substring(iStartPos)));

@@ -72,6 +72,10 @@ namespace WellaVio.Tests
                 AddInHelpers.AssigneCodeToCompletionForm(frm, task, s);
                 Assert.Equal("Public Function F()\r\n    F = 1\r\nEnd Function", frm.CodeControl.Text.TrimEnd());
                 Assert.Same(task, frm.CurrentTask);
+                // two blocks: both codes, without either block's fence line
+                task.Answer = "```vba\nSub A()\nEnd Sub\n```\nand\n```vba\nSub B()\nEnd Sub\n```";
+                AddInHelpers.AssigneCodeToCompletionForm(frm, task, s);
+                Assert.Equal("Sub A()\r\nEnd Sub\r\nSub B()\r\nEnd Sub", frm.CodeControl.Text.TrimEnd());
             });
         }
 

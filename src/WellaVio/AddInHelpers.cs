@@ -341,13 +341,11 @@ namespace WellaVio
                         // answer is shown as it is.
                         if (!string.IsNullOrEmpty(StrCode2))
                         {
-                            // When the joined code still begins with a fence, its first line (the
-                            // fence plus language tag) is dropped and all remaining fences
-                            // removed; a block that does not start at position zero keeps its
-                            // fences.
+                            // When the joined code begins with a fence, every fence line (the
+                            // fence plus language tag) of every block is dropped.
                             if (StrCode2.StartsWith(_CodeMarkup))
                             {
-                                StrCode2 = StrCode2.RemoveFirstLines(1).Replace(_CodeMarkup, "");
+                                StrCode2 = Regex.Replace(StrCode2, "^" + _CodeMarkup + @".*(\r?\n)?", "", RegexOptions.Multiline);
                             }
                             StrCode = StrCode2;
                         }
@@ -400,7 +398,7 @@ namespace WellaVio
                         {
                             if (StrCode2.StartsWith(_CodeMarkup))
                             {
-                                StrCode2 = StrCode2.RemoveFirstLines(1).Replace(_CodeMarkup, "");
+                                StrCode2 = Regex.Replace(StrCode2, "^" + _CodeMarkup + @".*(\r?\n)?", "", RegexOptions.Multiline);
                             }
                             code = StrCode2;
                         }

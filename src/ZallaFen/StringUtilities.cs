@@ -14,21 +14,6 @@ namespace ZallaFen
             return text.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
         }
 
-        public static string RemoveFirstLines(this string text, int count)
-        {
-            string sRet = text ?? "";
-            for (int i = 0; i < count; i++)
-            {
-                int iPos = sRet.IndexOfAny(new[] { '\r', '\n' });
-                if (iPos < 0)
-                    return "";
-                if (sRet[iPos] == '\r' && iPos + 1 < sRet.Length && sRet[iPos + 1] == '\n')
-                    iPos++;
-                sRet = sRet.Substring(iPos + 1);
-            }
-            return sRet;
-        }
-
         // The sentences (split by the delimiter, trimmed, not empty) that occur more than once; each once.
         public static string[] FindRepeatingSentences(this string text, string delimiter)
         {

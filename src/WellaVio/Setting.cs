@@ -4,7 +4,6 @@ using System.Reflection;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows.Forms;
-using VB = System.Windows.Forms;
 using VBEditor.Events;
 using BelmeTo;
 using ZallaFen;
@@ -13,7 +12,7 @@ using ZallaFen.Encryption;
 using WellaVio.Forms;
 using NetOffice.OfficeApi;
 using NetOffice.ExcelApi.Tools.Contribution;
-using MelteTor = SDImages;
+using SDImages;
 
 namespace WellaVio
 {
@@ -609,7 +608,7 @@ namespace WellaVio
             if (!String.IsNullOrEmpty(additionalInfo))
                 sMsg += Environment.NewLine + additionalInfo;
 
-            VB.MessageBox.Show(sMsg, ExHandler.BaseName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(sMsg, ExHandler.BaseName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         public void SendEmail(string subject, string body = "")
@@ -728,10 +727,10 @@ namespace WellaVio
                     AddInRegistryPath = WellaVio._addinRegistryKey;
 
                 if (ImageList16 == null)
-                    ImageList16 = MelteTor.ImageLoader.GetImageList16;
+                    ImageList16 = ImageLoader.GetImageList16;
 
                 if (ImageList32 == null)
-                    ImageList32 = MelteTor.ImageLoader.GetImageList32;
+                    ImageList32 = ImageLoader.GetImageList32;
 
                 string sWinUserName = RoutinesWin32.WindowsUserName;
 
@@ -1043,7 +1042,7 @@ namespace WellaVio
                                 frmCC.SetProgressbarVisible(false);
 
                                 if (selectedThread.Client.Errors.Count > 0)
-                                    VB.MessageBox.Show(selectedThread.Client.Errors[selectedThread.Client.Errors.Count - 1]);
+                                    MessageBox.Show(selectedThread.Client.Errors[selectedThread.Client.Errors.Count - 1]);
 
                                 frmCC.SetSwitchCodeButtonVisible();
                             }
@@ -1158,7 +1157,7 @@ namespace WellaVio
                                     frmCC.SetProgressbarVisible(false);
                                     // errors prüfen
                                     if (selectedThread.Client.Errors.Count > 0)
-                                        VB.MessageBox.Show(selectedThread.Client.Errors[selectedThread.Client.Errors.Count - 1]);
+                                        MessageBox.Show(selectedThread.Client.Errors[selectedThread.Client.Errors.Count - 1]);
 
                                 }
 
@@ -1489,9 +1488,9 @@ namespace WellaVio
                         if (IsLicensed == false)
                         {
                             if (!String.IsNullOrEmpty(LanguageFile))
-                                VB.MessageBox.Show(Translate("Message_NotLicensed", "Please first enter your license in the settings"), AddInName);
+                                MessageBox.Show(Translate("Message_NotLicensed", "Please first enter your license in the settings"), AddInName);
                             else
-                                VB.MessageBox.Show("Bitte hinterlegen Sie zuerst ihre Lizenz in den Einstellungen", AddInName);
+                                MessageBox.Show("Bitte hinterlegen Sie zuerst ihre Lizenz in den Einstellungen", AddInName);
 
                             return;
                         }
@@ -1508,7 +1507,7 @@ namespace WellaVio
                         break;
 
                     default:
-                        VB.MessageBox.Show("Unknown function: " + Ctrl.Caption);
+                        MessageBox.Show("Unknown function: " + Ctrl.Caption);
                         break;
                 }
             }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Threading;
 using System.IO;
-using SD = ZallaFen;
 using WellaVio;
 using NetOffice.ExcelApi;
 using NetOffice.OfficeApi;
@@ -345,7 +344,6 @@ namespace ZallaFen
             try
             {
                 Range activeCell = _settings.ExcelApplication.ActiveCell;
-                Worksheet sheet = ActiveSheet(_settings);
                 // This selects the cell below and then reselects the original cell. Moving the
                 // selection this way makes the application commit the active cell, so the moved-to
                 // cell must exist, which rules out the last row.
@@ -357,8 +355,6 @@ namespace ZallaFen
             {
                 AddInHelpers.StoreLastError(exc, _settings.AddInRegistryPath, _settings.AddInProgId, "SaveActiveCell", _settings.LogFileHandler);
             }
-
-            return;
         }
 
         public static string ActiveSelectedTextForced(Setting _settings)
@@ -367,7 +363,7 @@ namespace ZallaFen
 
             try
             {
-                string s = DataHandler.CString(Clipboard.GetText());
+                string sPreviousText = DataHandler.CString(Clipboard.GetText());
                 Range range = _settings.ExcelApplication.ActiveCell;
                 range.Activate();
                 // This copies the active cell through a simulated Ctrl+C. The clipboard is
@@ -387,8 +383,8 @@ namespace ZallaFen
                     System.Windows.Forms.Application.DoEvents();
                     sReturn = DataHandler.CString(Clipboard.GetText());
                 }
-                if (!String.IsNullOrEmpty(s))
-                    Clipboard.SetText(s);
+                if (!String.IsNullOrEmpty(sPreviousText))
+                    Clipboard.SetText(sPreviousText);
             }
             catch (Exception exc)
             {
@@ -419,7 +415,6 @@ namespace ZallaFen
                     range.Formula = oldFormula;
                 AddInHelpers.StoreLastError(exc, _settings.AddInRegistryPath, _settings.AddInProgId, "SaveFormulaToCell", _settings.LogFileHandler);
             }
-            return;
         }
 
         public static Range GetTableRangeFromActiveCell(Setting _settings)
@@ -576,11 +571,11 @@ namespace ZallaFen
                 // the active sheet. The displayed text is returned, not the value.
                 if (sAdress.Contains("!"))
                 {
-                    string[] s = sAdress.Split('!');
-                    sheet = GetSheetByName(s[0], _settings);
+                    string[] parts = sAdress.Split('!');
+                    sheet = GetSheetByName(parts[0], _settings);
                     if (sheet != null)
                     {
-                        r = sheet.Range(s[1]);
+                        r = sheet.Range(parts[1]);
                     }
                 }
                 else
@@ -640,15 +635,15 @@ namespace ZallaFen
         {
             Dictionary<string, NetOffice.ExcelApi.Worksheet> dicSheets = new Dictionary<string, NetOffice.ExcelApi.Worksheet>();
 
-            Sheets xYSheets = application.Sheets;
-            NetOffice.ExcelApi.Worksheet xWhSheet = null;
+            Sheets sheets = application.Sheets;
+            NetOffice.ExcelApi.Worksheet sheet = null;
             // Sheets is 1-based. A chart sheet does not cast to Worksheet and is left out. This
             // method has no try/catch, so a duplicate name makes it throw to the caller.
-            for (int i = 1; i <= xYSheets.Count; i++)
+            for (int i = 1; i <= sheets.Count; i++)
             {
-                xWhSheet = xYSheets[i] as NetOffice.ExcelApi.Worksheet;
-                if (xWhSheet != null)
-                    dicSheets.Add(xWhSheet.Name, xWhSheet);
+                sheet = sheets[i] as NetOffice.ExcelApi.Worksheet;
+                if (sheet != null)
+                    dicSheets.Add(sheet.Name, sheet);
             }
             return dicSheets;
         }

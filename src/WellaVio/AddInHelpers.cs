@@ -968,7 +968,7 @@ namespace WellaVio
             // Matches sheet-qualified references such as Sheet1!L24 or Sheet1!$A$1; sheet names
             // with spaces or quotes are not matched.
             string sPattern = @"(\w+!\$?[A-Za-z]+\d+\$?\d*|\w+\![\w\$\d]+)";
-            var matches = System.Text.RegularExpressions.Regex.Matches(StrFormula, sPattern, System.Text.RegularExpressions.RegexOptions.Multiline);
+            var matches = Regex.Matches(StrFormula, sPattern, RegexOptions.Multiline);
             for (int i = 0; i < matches.Count; i++)
             {
                 lstRet.Add(matches[i].Value);
@@ -1189,10 +1189,9 @@ namespace WellaVio
                             }
                             sResponse = string.Join(Environment.NewLine, sResponse.SplitInLines());
                             _settings.LogEvent("OpenAI Response: " + sResponse, true);
-                            string StrFormula3 = sResponse;
                             // Since StrFormulaReplace equals StrFormula, this replace yields the
                             // response itself whenever the input is not empty.
-                            StrFormula3 = StrFormula.Replace(StrFormulaReplace, sResponse);
+                            string StrFormula3 = StrFormula.Replace(StrFormulaReplace, sResponse);
                             if (sMethod == "create_formula_direct")
                             {
                                 // Formulas must start with "="; anything before the first "=" in

@@ -75,10 +75,8 @@ namespace WellaVio
 
         public static string AddInDisplayName(string _addinName)
         {
-            string strVersion = "";
-            
             Version vVersion = AddInVersion;
-            strVersion = vVersion.Major.ToString() + "." + vVersion.Minor.ToString() + "." + vVersion.Build.ToString();
+            string strVersion = vVersion.Major.ToString() + "." + vVersion.Minor.ToString() + "." + vVersion.Build.ToString();
 
             return _addinName + " " + strVersion;
         }
@@ -998,7 +996,7 @@ namespace WellaVio
                 // finde die entsprechende Datei
                 LogEvent("OpenAIBackgroundStream_Finished, StreamId: " + e.ID, false);
 
-                var selectedThread = default(OpenAIBackgroundTask);
+                OpenAIBackgroundTask selectedThread = null;
                 for (int i = lstOpenAIBackgroundTask.Count - 1; i >= 0; i--)
                 {
                     if (lstOpenAIBackgroundTask[i].ThreadId == e.ID)
@@ -1069,7 +1067,7 @@ namespace WellaVio
             try
             {
                 // finde die entsprechende Datei
-                var selectedThread = default(OpenAIBackgroundTask);
+                OpenAIBackgroundTask selectedThread = null;
                 for (int i = lstOpenAIBackgroundTask.Count - 1; i >= 0; i--)
                 {
                     if (lstOpenAIBackgroundTask[i].ThreadId == e.ID)
@@ -1121,9 +1119,9 @@ namespace WellaVio
             try
             {
                 // finde die entsprechende Datei
-                LogEvent("OpenAIBackgroundTask_Finished, ThreadId: " + e.ThreadId.ToString(), false);
+                LogEvent("OpenAIBackgroundTask_Finished, ThreadId: " + e.ThreadId, false);
 
-                var selectedThread = default(OpenAIBackgroundTask);
+                OpenAIBackgroundTask selectedThread = null;
                 for (int i = lstOpenAIBackgroundTask.Count - 1; i >= 0; i--)
                 {
                     if (lstOpenAIBackgroundTask[i].ThreadId == e.ThreadId)
@@ -1458,8 +1456,7 @@ namespace WellaVio
                         }
 
 
-                        string sEingabe = "";
-                        sEingabe = AddInHelpers.GetValueFromInputBox("", this, "");
+                        string sEingabe = AddInHelpers.GetValueFromInputBox("", this, "");
                         if (String.IsNullOrEmpty(sEingabe))
                             return;
 
@@ -1880,9 +1877,8 @@ namespace WellaVio
             // get path of xla-file
             string path = "";
             var addInAssembly = Assembly.GetExecutingAssembly();
-            var assemblyName = addInAssembly.Location;
             Uri uriCodeBase = new Uri(addInAssembly.CodeBase);
-            path = Path.GetDirectoryName(uriCodeBase.LocalPath.ToString());
+            path = Path.GetDirectoryName(uriCodeBase.LocalPath);
 
             return path;
         }

@@ -182,7 +182,7 @@ namespace WellaVio
                                 {
                                     sSendText = settings.Translate("OpenAI_Prompt_explain", "explain the given code");
                                 }
-                                sSendText += ": " + Environment.NewLine + "```vba" + Environment.NewLine + DataHandler.CString(context).TrimEnd() + Environment.NewLine + _CodeMarkup;
+                                sSendText += ": " + Environment.NewLine + _CodeMarkup + "vba" + Environment.NewLine + DataHandler.CString(context).TrimEnd() + Environment.NewLine + _CodeMarkup;
                                 frmOpenAI.StartProcessWithPrompt(sSendText);
                             }
 
